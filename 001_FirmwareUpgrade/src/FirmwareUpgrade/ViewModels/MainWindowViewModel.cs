@@ -393,7 +393,7 @@ public partial class MainWindowViewModel : ViewModelBase
         await Dispatcher.UIThread.InvokeAsync(async () =>
         {
             var resultMessageViewModel = new MessageShowViewModel(returnResult.ResultMessage, true,
-                returnResult.Success ? MessageImageEnum.Success : MessageImageEnum.Fail);
+                returnResult.Success ? MessageImageEnum.Success : MessageImageEnum.Failure);
             var options = new DialogOptions()
             {
                 Title = "New Version",

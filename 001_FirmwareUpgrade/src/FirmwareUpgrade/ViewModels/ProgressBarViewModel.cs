@@ -78,14 +78,14 @@ public partial class ProgressBarViewModel : ViewModelBase, IDialogContext
                 }
                 catch (Exception e)
                 {
-                    LogUtil.Instance.Log($"Ymodem:{ e.Message}");
+                    LogsUtil.Error($"Ymodem:{ e.Message}");
                     Close();
                 }
             });
         }
         catch (Exception e)
         {
-            LogUtil.Instance.Log($"Ymodem:{ e.Message}");
+            LogsUtil.Error($"Ymodem:{ e.Message}");
             Close();
         }
     }

@@ -7,7 +7,7 @@ namespace FirmwareUpgrade.Views
     {
         public ProgressBarView()
         {
-            // Loads the paired XAML; the bar binds ProgressBarViewModel.Progress on a 0–100 scale.
+            // Loads the paired XAML; the bar binds ProgressBarViewModel.CurrentProgress on a 0–100 scale.
             InitializeComponent();
         }
     }
