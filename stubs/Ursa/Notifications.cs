@@ -19,6 +19,11 @@ public class WindowNotificationManager : Avalonia.Controls.Notifications.WindowN
     }
 
     /// <summary>
+    /// Styled by the theme of Avalonia's own manager.
+    /// </summary>
+    protected override Type StyleKeyOverride => typeof(Avalonia.Controls.Notifications.WindowNotificationManager);
+
+    /// <summary>
     /// Shows the content as a card of the given type; Avalonia's card always shows its icon.
     /// </summary>
     public void Show(object content, NotificationType type, TimeSpan? expiration = null, bool showIcon = true)
