@@ -13,15 +13,15 @@ namespace FirmwareUpgrade.Tests;
 /// </summary>
 public class UpdaterTests
 {
-    private static byte[] Zip(params string[] names)
+    private static byte[] Zip(params (string Name, string Content)[] entries)
     {
         using var stream = new MemoryStream();
         using (var zip = new ZipArchive(stream, ZipArchiveMode.Create, true))
         {
-            foreach (var name in names)
+            foreach (var (name, content) in entries)
             {
                 using var writer = new StreamWriter(zip.CreateEntry(name).Open());
-                writer.Write("content of " + name);
+                writer.Write(content);
             }
         }
         return stream.ToArray();
@@ -52,12 +52,12 @@ public class UpdaterTests
     {
         var installDir = Directory.CreateTempSubdirectory("install-").FullName;
 
-        var viewModel = await Update(Zip("FirmwareUpgrade", "lib/data.bin", "FirmwareUpgrade.Updater"), installDir);
+        var viewModel = await Update(Zip(("FirmwareUpgrade", "tool"), ("lib/data.bin", "data"), ("FirmwareUpgrade.Updater", "updater")), installDir);
 
         Assert.Equal("Software upgrade succeeded", viewModel.ShowMessage);
         Assert.Equal(MessageImageEnum.Success, viewModel.ImageMessageType);
         Assert.False(viewModel.IsUpdateing);
-        Assert.Equal("content of lib/data.bin", File.ReadAllText(Path.Combine(installDir, "lib", "data.bin")));
+        Assert.Equal("data", File.ReadAllText(Path.Combine(installDir, "lib", "data.bin")));
         Assert.True(File.Exists(Path.Combine(installDir, "FirmwareUpgrade")));
         Assert.False(File.Exists(Path.Combine(installDir, "FirmwareUpgrade.Updater")));
     }
@@ -76,7 +76,7 @@ public class UpdaterTests
     {
         var installDir = Directory.CreateTempSubdirectory("install-").FullName;
 
-        var viewModel = await Update(Zip("../escaped.txt"), installDir);
+        var viewModel = await Update(Zip(("../escaped.txt", "escaped")), installDir);
 
         Assert.Contains("Archive entry is outside the extraction folder", viewModel.ShowMessage);
         Assert.Equal(MessageImageEnum.Failure, viewModel.ImageMessageType);
@@ -91,7 +91,7 @@ public class UpdaterTests
     }
 
     [Fact]
-    public async Task UpdaterFromTheToolsZip_RunsAndInstallsThePackage()
+    public async Task UpdaterFromTheToolsZip_InstallsThePackageAndItsStartButtonStartsTheTool()
     {
         var root = AppContext.BaseDirectory;
         while (!File.Exists(Path.Combine(root, "FirmwareUpgrade.slnx")))
@@ -105,14 +105,19 @@ public class UpdaterTests
         var updater = Path.Combine(updaterDir, "FirmwareUpgrade.Updater");
         File.SetUnixFileMode(updater, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         var installDir = Directory.CreateTempSubdirectory("install-").FullName;
-        var package = Zip("FirmwareUpgrade", "appsettings.json");
+        // The "tool" of the package records that it was started, in its working folder.
+        var package = Zip(("FirmwareUpgrade", "#!/bin/sh\necho started > started.txt\n"), ("appsettings.json", "{}"));
         using var server = new TestHttpServer((_, _) => package);
+        // Under Xvfb, the keyboard presses Start (Tab, Return) once the updater shows it.
+        var pressStart = "\"$0\" \"$@\" & w=$(xdotool search --sync --name 'FirmwareUpgrade Updater'); " +
+                         "while kill -0 $! 2>/dev/null; do xdotool windowfocus $w key Tab key Return; sleep 0.5; done";
 
-        using var process = Process.Start("xvfb-run", new[] { "-a", updater, ExitedPid().ToString(), server.Url + "FirmwareUpgrade.zip", installDir, "1.2.0" })!;
+        using var process = Process.Start("xvfb-run", new[] { "-a", "-n", "140", "sh", "-c", pressStart, updater, ExitedPid().ToString(), server.Url + "FirmwareUpgrade.zip", installDir, "1.2.0" })!;
         try
         {
-            await WaitUntil(() => File.Exists(Path.Combine(installDir, "appsettings.json")), 60);
-            Assert.Equal("content of FirmwareUpgrade", File.ReadAllText(Path.Combine(installDir, "FirmwareUpgrade")));
+            await WaitUntil(() => File.Exists(Path.Combine(installDir, "started.txt")), 60);
+            Assert.Equal("{}", File.ReadAllText(Path.Combine(installDir, "appsettings.json")));
+            Assert.True(process.WaitForExit(30000));
         }
         finally
         {
