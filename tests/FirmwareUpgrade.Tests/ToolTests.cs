@@ -1,7 +1,5 @@
 extern alias device;
 using System.IO.Ports;
-using System.Net;
-using System.Text;
 using System.Text.Json;
 using Avalonia;
 using Avalonia.Controls;

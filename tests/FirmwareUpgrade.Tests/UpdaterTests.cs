@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.IO.Compression;
-using System.Text;
 using FirmwareUpgrade.Updater.Enum;
 using Xunit;
 using static FirmwareUpgrade.Tests.TestSupport;

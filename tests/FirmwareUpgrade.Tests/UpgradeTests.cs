@@ -3,7 +3,6 @@ using System.IO.Ports;
 using System.Text;
 using Avalonia.Headless.XUnit;
 using FirmwareUpgrade.Models;
-using FirmwareUpgrade.Util;
 using FirmwareUpgrade.ViewModels;
 using Xunit;
 using static FirmwareUpgrade.Tests.TestSupport;
