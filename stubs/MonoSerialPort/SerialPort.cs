@@ -3,7 +3,8 @@
 // ReceivedBytesThreshold and cannot open a pty. In the form's own namespace it takes the place of
 // Mono's class without a change to Form1, and does the work on the device file: the line is set raw
 // at BaudRate with stty, a background thread reads it, and DataReceived is raised when
-// ReceivedBytesThreshold bytes wait.
+// ReceivedBytesThreshold bytes wait. A read returns after 0.1 s without data (stty min 0 time 1), so
+// Close can wait for the read in flight and no reader outlives its port.
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -16,6 +17,7 @@ namespace FirmwareUpgrade
     public class SerialPort : IDisposable
     {
         private readonly object _lock = new object();
+        private readonly object _readLock = new object();
         private readonly MemoryStream _waiting = new MemoryStream();
         private FileStream _reader;
         private FileStream _writer;
@@ -39,7 +41,7 @@ namespace FirmwareUpgrade
 
         public void Open()
         {
-            using (var stty = Process.Start(new ProcessStartInfo("stty", $"-F {PortName} raw -echo {BaudRate}") { UseShellExecute = false }))
+            using (var stty = Process.Start(new ProcessStartInfo("stty", $"-F {PortName} raw -echo min 0 time 1 {BaudRate}") { UseShellExecute = false }))
             {
                 stty.WaitForExit();
                 if (stty.ExitCode != 0)
@@ -58,9 +60,27 @@ namespace FirmwareUpgrade
             var buffer = new byte[4096];
             try
             {
-                int count;
-                while (IsOpen && (count = _reader.Read(buffer, 0, buffer.Length)) > 0)
+                while (true)
                 {
+                    int count;
+                    var reading = Stopwatch.StartNew();
+                    lock (_readLock)
+                    {
+                        if (!IsOpen)
+                        {
+                            return;
+                        }
+                        count = _reader.Read(buffer, 0, buffer.Length);
+                    }
+                    if (count == 0)
+                    {
+                        // An idle line returns nothing after 0.1 s; a hung-up one at once.
+                        if (reading.ElapsedMilliseconds < 50)
+                        {
+                            return;
+                        }
+                        continue;
+                    }
                     long waiting;
                     lock (_lock)
                     {
@@ -115,9 +135,14 @@ namespace FirmwareUpgrade
 
         public void Close()
         {
-            IsOpen = false;
-            _reader?.Dispose();
-            _writer?.Dispose();
+            lock (_readLock)
+            {
+                IsOpen = false;
+                _reader?.Dispose();
+                _writer?.Dispose();
+                _reader = null;
+                _writer = null;
+            }
         }
 
         public void Dispose() => Close();

@@ -61,7 +61,7 @@ namespace FirmwareUpgrade.Tests
         }
 
         [Fact]
-        public void ConnectShowsThePrinterAndUpgradeSendsTheBuiltInImageInChunks()
+        public void ConnectShowsThePrinterAgainAfterDisconnectAndUpgradeSendsTheBuiltInImageInChunks()
         {
             var dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "form-pty-" + Guid.NewGuid().ToString("N"))).FullName;
             using (var socat = Process.Start("socat", $"pty,raw,echo=0,link={dir}/form pty,raw,echo=0,link={dir}/printer"))
@@ -90,16 +90,9 @@ namespace FirmwareUpgrade.Tests
                     });
 
                     Field<ComboBox>("PortNameBox").Text = dir + "/form";
-                    Click("OpenPort_Click");
-                    Assert.Equal("daVinciF20\r\n", Field<TextBox>("txtPrinter").Text);
-                    Assert.Equal("1.0.0\r\n", Field<TextBox>("txtVersion").Text);
-                    Assert.True(Field<Button>("btnStep1").Enabled);
-                    Click("ClosePort_Click");
-                    Assert.Equal("", Field<TextBox>("txtPrinter").Text);
-                    Assert.Equal("", Field<TextBox>("txtVersion").Text);
-                    Assert.False(Field<Button>("btnStep1").Enabled);
-
-                    Click("OpenPort_Click");
+                    Connect("daVinciF20", "1.0.0");
+                    Disconnect();
+                    Connect("daVinciF20", "1.0.0");
                     Form1.check_ok = 0;
                     Click("btnStep1_Click");
                     Assert.True(answers.Wait(TimeSpan.FromSeconds(60)));
@@ -119,12 +112,45 @@ namespace FirmwareUpgrade.Tests
                     }
                     Assert.Equal("\r\n", Field<TextBox>("txtPrinter").Text);
                     message.Invoke((Action)message.Close);
+
+                    // A new printer on the same line, after the upload closed the port.
+                    Task.Run(() =>
+                    {
+                        printer.Await("XYZv3/query=a");
+                        printer.Say("p:daVinciF10\nv:1.0.1\nb:3\ni:1.0.0\n");
+                    });
+                    Connect("daVinciF10", "1.0.1");
+                    Disconnect();
                 }
                 finally
                 {
                     socat.Kill();
                 }
             }
+        }
+
+        private void Connect(string model, string version)
+        {
+            Click("OpenPort_Click");
+            Assert.Equal(model + "\r\n", Field<TextBox>("txtPrinter").Text);
+            Assert.Equal(version + "\r\n", Field<TextBox>("txtVersion").Text);
+            Assert.True(Field<Button>("btnStep1").Enabled);
+        }
+
+        /// <summary>
+        /// DisConnect clears the printer and prints nothing: ClosePort_Click prints a failed close.
+        /// </summary>
+        private void Disconnect()
+        {
+            var output = Console.Out;
+            var printed = new StringWriter();
+            Console.SetOut(printed);
+            Click("ClosePort_Click");
+            Console.SetOut(output);
+            Assert.Equal("", printed.ToString());
+            Assert.Equal("", Field<TextBox>("txtPrinter").Text);
+            Assert.Equal("", Field<TextBox>("txtVersion").Text);
+            Assert.False(Field<Button>("btnStep1").Enabled);
         }
 
         /// <summary>
