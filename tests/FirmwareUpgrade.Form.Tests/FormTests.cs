@@ -89,11 +89,12 @@ namespace FirmwareUpgrade.Tests
                         return (first, last);
                     });
 
+                    // As in the shown form, the receive thread's updates go through the UI thread.
+                    Assert.NotEqual(IntPtr.Zero, _form.Handle);
                     Field<ComboBox>("PortNameBox").Text = dir + "/form";
                     Connect("daVinciF20", "1.0.0");
                     Disconnect();
                     Connect("daVinciF20", "1.0.0");
-                    Form1.check_ok = 0;
                     Click("btnStep1_Click");
                     Assert.True(answers.Wait(TimeSpan.FromSeconds(60)));
                     var (firstChunk, lastChunk) = answers.Result;
@@ -104,22 +105,27 @@ namespace FirmwareUpgrade.Tests
                     Assert.Equal(new byte[] { 0, 0, 0, 0, 0, 0, 0x20, 0 }, firstChunk.Take(8));
                     Assert.Equal(new byte[] { 0, 0, 0, 1, 0, 0, 3, 0x28 }, lastChunk.Take(8));
                     Assert.Equal(image, firstChunk.Skip(8).Take(8192).Concat(lastChunk.Skip(8).Take(808)));
-                    // The upload ends in the FW_UPGRAD_SUCCESS message box; OK closes it.
-                    Form message;
-                    while ((message = Application.OpenForms.Cast<Form>().FirstOrDefault(f => !(f is Form1))) == null)
-                    {
-                        Thread.Sleep(20);
-                    }
+                    Message("FW_UPGRAD_SUCCESS");
                     Assert.Equal("\r\n", Field<TextBox>("txtPrinter").Text);
-                    message.Invoke((Action)message.Close);
 
-                    // A new printer on the same line, after the upload closed the port.
-                    Task.Run(() =>
+                    // A new printer on the same line, after the upload closed the port. It answers
+                    // the announcement of a second upload after 6 s, and not the last chunk.
+                    answers = Task.Run(() =>
                     {
                         printer.Await("XYZv3/query=a");
                         printer.Say("p:daVinciF10\nv:1.0.1\nb:3\ni:1.0.0\n");
+                        printer.Await("XYZv3/firmware=_3F1SW_FW_V1_0_7,9000");
+                        Thread.Sleep(6000);
+                        Assert.Equal("", printer.Pending());
+                        printer.Say("ok\n");
+                        var first = printer.Take(8 + 8192 + 4);
+                        printer.Say("ok\n");
+                        return (first, printer.Take(8 + 808 + 4));
                     });
                     Connect("daVinciF10", "1.0.1");
+                    Click("btnStep1_Click");
+                    Message("L_FW_UPGRAD_FAILED");
+                    Assert.True(answers.Wait(0));
                     Disconnect();
                 }
                 finally
@@ -129,9 +135,28 @@ namespace FirmwareUpgrade.Tests
             }
         }
 
+        /// <summary>
+        /// Waits for the upload's message box, checks its text and closes it with OK.
+        /// </summary>
+        private void Message(string text)
+        {
+            var end = DateTime.Now.AddSeconds(30);
+            Form message;
+            while ((message = Application.OpenForms.Cast<Form>().FirstOrDefault(f => !(f is Form1))) == null)
+            {
+                Assert.True(DateTime.Now < end, "No message box.");
+                Application.DoEvents();
+                Thread.Sleep(20);
+            }
+            Application.DoEvents();
+            Assert.Equal(text, message.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(message));
+            message.Invoke((Action)message.Close);
+        }
+
         private void Connect(string model, string version)
         {
             Click("OpenPort_Click");
+            Application.DoEvents();
             Assert.Equal(model + "\r\n", Field<TextBox>("txtPrinter").Text);
             Assert.Equal(version + "\r\n", Field<TextBox>("txtVersion").Text);
             Assert.True(Field<Button>("btnStep1").Enabled);
@@ -168,9 +193,13 @@ namespace FirmwareUpgrade.Tests
                 _port.Open();
             }
 
+            /// <summary>
+            /// Waits for the marker; the form's V2 query must not come first (a V3 printer answered).
+            /// </summary>
             public void Await(string marker) => Wait(() =>
             {
                 int found = _seen.ToString().IndexOf(marker, _position, StringComparison.Ordinal);
+                Assert.DoesNotContain("XYZ_@3D:0", _seen.ToString(_position, (found >= 0 ? found : _seen.Length) - _position));
                 _position = found >= 0 ? found + marker.Length : _position;
                 return found >= 0;
             });
@@ -180,6 +209,12 @@ namespace FirmwareUpgrade.Tests
                 Wait(() => _seen.Length >= _position + count);
                 _position += count;
                 return _port.Encoding.GetBytes(_seen.ToString(_position - count, count));
+            }
+
+            public string Pending()
+            {
+                _seen.Append(_port.ReadExisting());
+                return _seen.ToString(_position, _seen.Length - _position);
             }
 
             public void Say(string text) => _port.Write(text);

@@ -11,6 +11,8 @@ using Avalonia.Headless;
 using Avalonia.Threading;
 
 [assembly: AvaloniaTestApplication(typeof(FirmwareUpgrade.Tests.TestSupport))]
+// The test classes share the one headless UI thread: run them one after the other.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
 namespace FirmwareUpgrade.Tests;
 
@@ -112,7 +114,8 @@ public sealed class PtyPair : IDisposable
 }
 
 /// <summary>
-/// An HTTP server on 127.0.0.1 that answers every request with the handler's status, headers and body.
+/// An HTTP server on 127.0.0.1 that answers every request with the handler's status, headers and body,
+/// each request on its own, so a slow answer does not hold up the next.
 /// </summary>
 public sealed class TestHttpServer : IDisposable
 {
@@ -132,10 +135,13 @@ public sealed class TestHttpServer : IDisposable
             while (_listener.IsListening)
             {
                 var context = await _listener.GetContextAsync();
-                var body = handler(context.Request, context.Response);
-                context.Response.ContentLength64 = body.Length;
-                await context.Response.OutputStream.WriteAsync(body);
-                context.Response.Close();
+                Task.Run(async () =>
+                {
+                    var body = handler(context.Request, context.Response);
+                    context.Response.ContentLength64 = body.Length;
+                    await context.Response.OutputStream.WriteAsync(body);
+                    context.Response.Close();
+                });
             }
         });
     }

@@ -23,6 +23,7 @@ public class ToolTests : IDisposable
 {
     private readonly TestHttpServer _server;
     private string _toolVersion = "1.0.0";
+    private string _slowModel;
     public static readonly byte[] ServedFirmware = Image(2500);
 
     public ToolTests()
@@ -34,6 +35,10 @@ public class ToolTests : IDisposable
                 return ServedFirmware;
             }
             var model = request.QueryString["modelName"];
+            if (model == _slowModel)
+            {
+                Thread.Sleep(1000);
+            }
             var entries = request.QueryString["scope"] == "1"
                 ? new object[] { new { modelName = model, version = _toolVersion, fileUrl = _server!.Url + "files/tool.zip", isCurrent = true, remark = "Faster upgrades." } }
                 : model switch
@@ -157,6 +162,13 @@ public class ToolTests : IDisposable
         Assert.True(vm.SupportRefashData);
         Assert.Equal("", vm.FilePath);
         await WaitUntil(() => Notifications().Contains("No online version found"));
+
+        // The versions of a model that was chosen before the last one come too late to count.
+        _slowModel = "H1";
+        vm.SpecModel = vm.SpecList.Single(s => s.Id == "H1");
+        vm.SpecModel = vm.SpecList.Single(s => s.Id == "EZTALK5");
+        await WaitUntil(() => vm.OnlineVer?.Version == "1.0.2");
+        await Assert.ThrowsAsync<TimeoutException>(() => WaitUntil(() => vm.OnlineVer?.Version == "1.1.0", 3));
     }
 
     [AvaloniaFact]

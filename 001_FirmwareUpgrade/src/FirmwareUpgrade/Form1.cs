@@ -121,6 +121,7 @@ namespace FirmwareUpgrade
             }
 
             serial = null;
+            checkProtocolNumber = 1;
 
             btnStep1.Enabled = false;
             btnStep2.Enabled = false;
@@ -192,8 +193,8 @@ namespace FirmwareUpgrade
 
             #region fw_h_check
             // Blocks the UI thread for 3 s so the V3 reply can be processed on the receive thread
-            // first. queryV2 is sent only if no "b:" line arrived in that time. Any myUI call made
-            // during the wait blocks until the wait ends, because Invoke needs the UI thread.
+            // first. queryV2 is sent only if no "b:" line arrived in that time. myUI only posts its
+            // updates, so the receive thread goes on during the wait and they show once it ends.
             Thread.Sleep(3000);
             if (checkProtocolNumber == 1)
             {
@@ -512,9 +513,9 @@ namespace FirmwareUpgrade
         #region UI
         private delegate void myUICallBack(string myStr, Control ctl);
         /// <summary>
-        /// Re-enters itself on the UI thread via Invoke, which blocks the caller until the UI
-        /// thread runs it. For buttons, "true"/"false" set Enabled and "true1"/"false1" set
-        /// Visible; any other text is ignored. Text boxes get a CRLF appended.
+        /// Re-enters itself on the UI thread via BeginInvoke, which returns at once, so the receive
+        /// thread never waits for the UI thread. For buttons, "true"/"false" set Enabled and
+        /// "true1"/"false1" set Visible; any other text is ignored. Text boxes get a CRLF appended.
         /// </summary>
         private void myUI(string myStr, Control ctl)
         {
@@ -522,7 +523,7 @@ namespace FirmwareUpgrade
             if (this.InvokeRequired)
             {
                 myUICallBack myUpdate = new myUICallBack(myUI);
-                Invoke(myUpdate, new object[] { myStr, ctl });
+                BeginInvoke(myUpdate, new object[] { myStr, ctl });
             }
             else
             {
@@ -563,7 +564,7 @@ namespace FirmwareUpgrade
         #region upgrade
         /// <summary>
         /// Disabled first so a second click cannot start a parallel upload. The upload runs on its
-        /// own thread, which leaves the UI thread free for Invoke calls from myUI. The resource is
+        /// own thread, which leaves the UI thread free for the updates myUI posts. The resource is
         /// wrapped in a one-element object array, the shape V3FwUpgrade unpacks.
         /// </summary>
         private void btnStep1_Click(object sender, EventArgs e)
@@ -648,6 +649,8 @@ namespace FirmwareUpgrade
             }
 
             #region preCheck
+            // An "ok" left from an earlier upload must not count as the answer to this announcement.
+            check_ok = 0;
             try
             {
                 // Announces the name and byte count before any chunk. For a 20000-byte image the
@@ -702,6 +705,8 @@ namespace FirmwareUpgrade
                 }
 
             }
+            // The first chunk's timeout counts from the printer's "ok", not from the announcement.
+            date_star = System.DateTime.Now;
             #endregion
 
             while (sizenumber < datalength)
@@ -746,6 +751,10 @@ namespace FirmwareUpgrade
                 {
                     continue;
                 }
+                // Clearing check_ok before the write makes the next chunk wait for a fresh "ok" from
+                // the printer, so only one chunk is in flight at a time, and an "ok" that comes
+                // while the write returns is kept.
+                check_ok = 0;
 
                 if (grp == count)
                 {
@@ -793,9 +802,6 @@ namespace FirmwareUpgrade
 
                     serial.Write(Fsenddata, 0, oneSize + plus);
                 }
-                // Clearing check_ok makes the next chunk wait for a fresh "ok" from the printer,
-                // so only one chunk is in flight at a time.
-                check_ok = 0;
                 sizenumber += oneSize;
                 grp++;
 
@@ -827,13 +833,19 @@ namespace FirmwareUpgrade
             try
             {
                 // The finish command is sent only once an "ok" follows the final chunk, and the
-                // loop ends as soon as it is sent.
+                // loop ends as soon as it is sent. Without that "ok" within 5 s the upload fails,
+                // as for any other chunk.
                 do
                 {
                     Thread.Sleep(500);
                     if (check_ok == 2)
                     {
                         serial.Write(DoneCommand);
+                    }
+                    else if ((DateTime.Now - date_star).Seconds > 5)
+                    {
+                        MessageBox.Show("L_FW_UPGRAD_FAILED");
+                        return;
                     }
                 } while (check_ok != 2);
             }
@@ -955,10 +967,11 @@ namespace FirmwareUpgrade
             #endregion
             try
             {
-                // True when the printer model contains any of these header fields. An exception
-                // during the check is swallowed, and MachineModelString keeps its earlier value.
-                MachineModelString = machineModel.Contains(FWHeaddata[1])
-                                    || machineModel.Contains(AESFWHeaddata[0])
+                // True when the printer model contains any of these header fields that is not
+                // empty. An exception during the check is swallowed, and MachineModelString keeps
+                // its earlier value.
+                MachineModelString = (FWHeaddata[1] != "" && machineModel.Contains(FWHeaddata[1]))
+                                    || (AESFWHeaddata[0] != "" && machineModel.Contains(AESFWHeaddata[0]))
                     || machineModel.Contains(FWcheckHead[1]);
             }
             catch { }

@@ -191,13 +191,11 @@ namespace FirmwareUpgrade.Util
                 {
                     LogsUtil.Error("Can't send the initial packet.");
                     await DownloadResult.Invoke(ReturnResult.FirstFeedbackMismatchReturn);
-                    serialPort.Close();
                     return;
                 }
                 if (!GetReadByte(C, 20))
                 {
                     await DownloadResult.Invoke(ReturnResult.FirstFeedbackMismatchReturn);
-                    serialPort.Close();
                     return;
                 }
                 //开始发送文件
@@ -233,8 +231,8 @@ namespace FirmwareUpgrade.Util
                     }
                     int num1 = 0;
                     bool sendStatus = false;
-                    // Each block is sent at most 5 times. When the fifth try gets no ACK, the port
-                    // is closed and DataFeedbackMismatch is reported.
+                    // Each block is sent at most 5 times. When the fifth try gets no ACK,
+                    // DataFeedbackMismatch is reported and the finally block ends the session.
                     while (num1 < 5 && !sendStatus)
                     {
                         SendYmodemPacket(packetNumber, invertedPacketNumber, data);
@@ -246,7 +244,6 @@ namespace FirmwareUpgrade.Util
                             LogsUtil.Info($"第{packetNumber}包接收回复{ACK}：{resb}");
                             if (!resb && num1 == 5)
                             {
-                                serialPort.Close();
                                 await DownloadResult.Invoke(ReturnResult.DataFeedbackMismatchReturn);
                                 return;
                             }
@@ -257,6 +254,7 @@ namespace FirmwareUpgrade.Util
                         }
                         catch (Exception ex)
                         {
+                            LogsUtil.Error($"Block {packetNumber}: {ex}");
                             num1 = 5 - 1;
                         }
                     }
@@ -288,7 +286,6 @@ namespace FirmwareUpgrade.Util
                 {
                     LogsUtil.Error("Can't complete the transfer.");
                     await DownloadResult.Invoke(ReturnResult.LastFeedbackMismatchReturn);
-                    serialPort.Close();
                     return;
                 }
             }

@@ -342,6 +342,7 @@ public partial class MainWindowViewModel : ViewModelBase
                     Spec = SpecModel?.Name ?? "", Version = OnlineVer?.Version ?? "",
                     Result_msg = "Window dialogs are not supported on this platform. Please use overlay dialogs instead"
                 });
+            CanUpgrade = true;
             return;
         }
 
@@ -531,6 +532,10 @@ public partial class MainWindowViewModel : ViewModelBase
                     }
                     catch (Exception ex)
                     {
+                        // Any other read failure clears the previous file, so it cannot be flashed,
+                        // and tells why.
+                        FilePath = "";
+                        await ShowNotificationMsg(ex.Message, NotificationType.Error);
                     }
                 }
                 else
@@ -638,8 +643,13 @@ public partial class MainWindowViewModel : ViewModelBase
         var actual = new HttpUtil();
         // Versions are fetched per spec Id. A Code of 0 means success. The entry flagged IsCurrent
         // is preselected, and OnlineVer becomes null when no entry has the flag, which Upgrade
-        // then rejects in online mode.
-        var onlineVersionData = await actual.GetUserDataAsync<OnlineVersionData>(SpecModel.Id ?? "", 0);
+        // then rejects in online mode. An answer for a model that is no longer chosen is dropped.
+        var spec = SpecModel;
+        var onlineVersionData = await actual.GetUserDataAsync<OnlineVersionData>(spec.Id ?? "", 0);
+        if (spec != SpecModel)
+        {
+            return;
+        }
         if (onlineVersionData is { Code: 0 })
         {
             OnlineVerList = new ObservableCollection<OnlineVersionModel>(onlineVersionData.data);

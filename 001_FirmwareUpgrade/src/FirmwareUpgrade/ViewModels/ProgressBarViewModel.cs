@@ -100,7 +100,16 @@ public partial class ProgressBarViewModel : ViewModelBase, IDialogContext
         customProtocol.DownloadResult = DownloadFinish;
         await Task.Run(async () =>
         {
-            await customProtocol.CustomProtocolUploadFile(!IsOnlineVersion);
+            // Transfer errors are reported as the result, which also closes the dialog.
+            try
+            {
+                await customProtocol.CustomProtocolUploadFile(!IsOnlineVersion);
+            }
+            catch (Exception e)
+            {
+                LogsUtil.Error($"CustomProtocol:{ e.Message}");
+                await DownloadFinish(new ReturnResult { Success = false, ResultMessage = e.Message });
+            }
         });
     }
 

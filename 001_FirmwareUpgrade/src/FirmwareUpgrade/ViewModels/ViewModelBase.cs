@@ -8,8 +8,6 @@ namespace FirmwareUpgrade.ViewModels
 {
     public class ViewModelBase : ObservableObject
     {
-        public event PropertyChangedEventHandler? PropertyChanged;
-
         protected ViewModelBase()
         {
         }
@@ -22,7 +20,7 @@ namespace FirmwareUpgrade.ViewModels
 
         protected virtual void OnPropertyChanged([CallerMemberName] string? propertyName = null)
         {
-            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+            base.OnPropertyChanged(propertyName);
         }
 
         /// <summary>

@@ -163,7 +163,7 @@ public class UpdateWorkflow
             string updaterFileName = RuntimeInformation.IsOSPlatform(OSPlatform.Windows)
                                 ? "FirmwareUpgrade.Updater.exe"
                                 : "FirmwareUpgrade.Updater";
-            string originalUpdaterDir = Path.Combine(Path.GetTempPath(), "FirmwareUpgrade");
+            string originalUpdaterDir = Directory.CreateTempSubdirectory("FirmwareUpgrade").FullName;
             string updaterExePath = Path.Combine(originalUpdaterDir, updaterFileName);
 
             string embeddedUpdaterPath = Path.Combine(AppContext.BaseDirectory, "Assets", "Updater.zip");
