@@ -53,7 +53,7 @@ public partial class MainWindowViewModel : ViewModelBase
         _mainAppPid = mainAppPid;
         _downloadUrl = downloadUrl;
         _installDirectory = installDirectory;
-        _tempZipPath = Path.Combine(Path.GetTempPath(), "update_package.zip");
+        _tempZipPath = Path.Combine(Directory.CreateTempSubdirectory("FirmwareUpgrade").FullName, "update_package.zip");
         _version = version;
 
         _ = ExecuteUpdateFlowAsync();
@@ -141,9 +141,7 @@ public partial class MainWindowViewModel : ViewModelBase
         }
         Log.Information($"下载实际长度{totalRead}");
         if (totalBytes.HasValue && totalBytes.Value > 0 && totalRead != totalBytes.Value)
-        {    
-            GoogleAnalyticsService.TrackEventAsync("top_right_upgrade_new_version_fail",
-            new { new_version = _version, fail_cause = $"Network transmission interrupted! Expected to download {totalBytes.Value} bytes, but only {totalRead} bytes were actually downloaded." });
+        {
             throw new IOException($"Network transmission interrupted! Expected to download {totalBytes.Value} bytes, but only {totalRead} bytes were actually downloaded.");
         }
         await fileStream.FlushAsync();
@@ -162,14 +160,10 @@ public partial class MainWindowViewModel : ViewModelBase
             {
                 if (_installDirectory.StartsWith("/Volumes/", StringComparison.OrdinalIgnoreCase))
                 {
-                    GoogleAnalyticsService.TrackEventAsync("top_right_upgrade_new_version_fail",
-                        new { new_version = _version, fail_cause = "The app is currently running from a read-only disk image (DMG). Please drag the app to your Applications folder before updating." });
                     throw new InvalidOperationException("The app is currently running from a read-only disk image (DMG). Please drag the app to your Applications folder before updating.");
                 }
                 if (_installDirectory.Contains("/AppTranslocation/", StringComparison.OrdinalIgnoreCase))
                 {
-                    GoogleAnalyticsService.TrackEventAsync("top_right_upgrade_new_version_fail",
-                        new { new_version = _version, fail_cause = "The app is currently running in system quarantine mode. Please restart the app from the Applications folder and try again." });
                     throw new InvalidOperationException("The app is currently running in system quarantine mode. Please restart the app from the Applications folder and try again.");
                 }
             }
@@ -202,7 +196,8 @@ public partial class MainWindowViewModel : ViewModelBase
                         }
                         Directory.CreateDirectory(Path.GetDirectoryName(destinationPath));
 
-                        if (!IsUpdaterExecutable(destinationPath))
+                        // A macOS bundle is replaced whole below, so it keeps the updater it brings.
+                        if (IsMacBundle || !IsUpdaterExecutable(destinationPath))
                         {
                             entry.ExtractToFile(destinationPath, true);
 
