@@ -98,7 +98,7 @@ public class UpdaterTests
             root = Path.GetDirectoryName(root.TrimEnd('/'))!;
         }
         var configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name;
-        var updaterZip = Path.Combine(root, "001_FirmwareUpgrade/src/FirmwareUpgrade/bin", configuration, "net10.0/Assets/Updater.zip");
+        var updaterZip = Path.Combine(root, "src/FirmwareUpgrade/bin", configuration, "net10.0/Assets/Updater.zip");
         var updaterDir = Directory.CreateTempSubdirectory("updater-").FullName;
         ZipFile.ExtractToDirectory(updaterZip, updaterDir);
         var updater = Path.Combine(updaterDir, "FirmwareUpgrade.Updater");
