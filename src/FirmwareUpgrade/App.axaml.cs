@@ -31,7 +31,7 @@ namespace FirmwareUpgrade
         {
             // 创建 DI 容器
             var services = new ServiceCollection();
-            services.AddLocalizationServices();
+            services.AddFileLogging();
         }
     }
 }

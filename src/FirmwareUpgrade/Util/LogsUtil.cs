@@ -3,7 +3,7 @@ using Serilog;
 namespace FirmwareUpgrade.Util;
 
 /// <summary>
-/// Writes to the Serilog logger that ServiceExt.AddLocalizationServices sets up.
+/// Writes to the Serilog logger that ServiceExt.AddFileLogging sets up.
 /// </summary>
 public static class LogsUtil
 {

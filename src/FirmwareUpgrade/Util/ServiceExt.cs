@@ -6,10 +6,10 @@ namespace FirmwareUpgrade.Util
     public static class ServiceExt
     {
         /// <summary>
-        /// Despite its name, this only configures the global Serilog logger and registers nothing;
-        /// the collection is returned unchanged so calls can be chained.
+        /// Configures the global Serilog logger and registers nothing; the collection is returned
+        /// unchanged so calls can be chained.
         /// </summary>
-        public static IServiceCollection AddLocalizationServices(this IServiceCollection services)
+        public static IServiceCollection AddFileLogging(this IServiceCollection services)
         {
             string folderPath = Path.Combine("log", "log.log");
             // The date folder is fixed once at startup, so a session that runs past midnight keeps

@@ -229,25 +229,25 @@ namespace FirmwareUpgrade.Util
                     {
                         DownloadProgress.Invoke(progress);
                     }
-                    int num1 = 0;
+                    int tries = 0;
                     bool sendStatus = false;
                     // Each block is sent at most 5 times. When the fifth try gets no ACK,
                     // DataFeedbackMismatch is reported and the finally block ends the session.
-                    while (num1 < 5 && !sendStatus)
+                    while (tries < 5 && !sendStatus)
                     {
                         SendYmodemPacket(packetNumber, invertedPacketNumber, data);
                         try
                         {
                             //CRC Check: fails packet resent
-                            num1++;
-                            var resb = GetReadByte(ACK, 20);
-                            LogsUtil.Info($"第{packetNumber}包接收回复{ACK}：{resb}");
-                            if (!resb && num1 == 5)
+                            tries++;
+                            var acked = GetReadByte(ACK, 20);
+                            LogsUtil.Info($"第{packetNumber}包接收回复{ACK}：{acked}");
+                            if (!acked && tries == 5)
                             {
                                 await DownloadResult.Invoke(ReturnResult.DataFeedbackMismatchReturn);
                                 return;
                             }
-                            if (resb)
+                            if (acked)
                             {
                                 sendStatus = true;
                             }
@@ -255,7 +255,7 @@ namespace FirmwareUpgrade.Util
                         catch (Exception ex)
                         {
                             LogsUtil.Error($"Block {packetNumber}: {ex}");
-                            num1 = 5 - 1;
+                            tries = 5 - 1;
                         }
                     }
                     offset = offset + chunkSize;

@@ -218,8 +218,8 @@ public partial class MainWindowViewModel : ViewModelBase
     [RelayCommand]
     private async Task RefreshSoftVer()
     {
-        var cur = new UpdateWorkflow();
-        await cur.CheckAndPerformUpdateAsync();
+        var workflow = new UpdateWorkflow();
+        await workflow.CheckAndPerformUpdateAsync();
     }
 
     /// <summary>
@@ -357,9 +357,9 @@ public partial class MainWindowViewModel : ViewModelBase
             ShowInTaskBar = false
         };
         // Subscribed before ShowModal, which waits until the progress dialog closes.
-        // UpdateConnectStatus is the only place that sets CanUpgrade back to true after an upgrade
+        // ShowUpgradeResult is the only place that sets CanUpgrade back to true after an upgrade
         // starts.
-        progressBarViewModel.OnUpgradeHandler += UpdateConnectStatus;
+        progressBarViewModel.OnUpgradeHandler += ShowUpgradeResult;
 
 
         await Dialog.ShowModal<ProgressBarView, ProgressBarViewModel>(progressBarViewModel,
@@ -370,7 +370,7 @@ public partial class MainWindowViewModel : ViewModelBase
     /// 更新
     /// </summary>
     /// <param name="returnResult"></param>
-    public async void UpdateConnectStatus(object sender, ReturnResult returnResult)
+    public async void ShowUpgradeResult(object sender, ReturnResult returnResult)
     {
         CanUpgrade = true;
         if (returnResult.Success)
@@ -640,12 +640,12 @@ public partial class MainWindowViewModel : ViewModelBase
             return;
         }
 
-        var actual = new HttpUtil();
+        var httpUtil = new HttpUtil();
         // Versions are fetched per spec Id. A Code of 0 means success. The entry flagged IsCurrent
         // is preselected, and OnlineVer becomes null when no entry has the flag, which Upgrade
         // then rejects in online mode. An answer for a model that is no longer chosen is dropped.
         var spec = SpecModel;
-        var onlineVersionData = await actual.GetUserDataAsync<OnlineVersionData>(spec.Id ?? "", 0);
+        var onlineVersionData = await httpUtil.GetVersionDataAsync<OnlineVersionData>(spec.Id ?? "", 0);
         if (spec != SpecModel)
         {
             return;

@@ -17,21 +17,21 @@ namespace ZentaRo.Util
     /// </summary>
     public class HttpUtil
     {
-        public async Task<T> GetUserDataAsync<T>(string modelName, int scope=0)
+        public async Task<T> GetVersionDataAsync<T>(string modelName, int scope=0)
         {
             if (string.IsNullOrEmpty(modelName))
             {
                 throw new ArgumentNullException("Spec cannot be null");
             }
             // Constructing a request URL with query parameters.
-            string apiResultModel = $"{AppConfig.GetValue("SoftFileDownLoadUrl")}?modelName={modelName}&scope={scope}";
+            string requestUrl = $"{AppConfig.GetValue("SoftFileDownLoadUrl")}?modelName={modelName}&scope={scope}";
             if(UpdateWorkflow.CurrentLocalVersion.Major == 0)
             {
-                apiResultModel = $"{AppConfig.GetValue("testSoftFileDownLoadUrl")}?modelName={modelName}&scope={scope}";
+                requestUrl = $"{AppConfig.GetValue("testSoftFileDownLoadUrl")}?modelName={modelName}&scope={scope}";
             }
             try
             {
-                return await RequestAsync<T>(apiResultModel);
+                return await RequestAsync<T>(requestUrl);
             }
             catch (HttpRequestException httpEx)
             {

@@ -28,9 +28,9 @@ public class UpdateWorkflow
         };
     }
 
-    private async Task ShowMassage(string massage, string title = "Updater", bool isShowImage = true, DialogButton button = DialogButton.None)
+    private async Task ShowMessage(string message, string title = "Updater", bool isShowImage = true, DialogButton button = DialogButton.None)
     {
-        var msgVm = new MessageShowViewModel(massage, isShowImage, MessageImageEnum.Failure);
+        var msgVm = new MessageShowViewModel(message, isShowImage, MessageImageEnum.Failure);
         var options = new DialogOptions
         {
             Title = title,
@@ -49,7 +49,7 @@ public class UpdateWorkflow
             if (UpdateInfo == null || string.IsNullOrEmpty(UpdateInfo.Version) || string.IsNullOrEmpty(UpdateInfo.FileUrl))
             {
                 GoogleAnalyticsService.TrackEventAsync("upgrade_arrow_click_latest_tip", null);
-                await ShowMassage($"This is the latest version.", "Updater", false);
+                await ShowMessage($"This is the latest version.", "Updater", false);
                 return;
             }
 
@@ -75,13 +75,13 @@ public class UpdateWorkflow
             else
             {
                 GoogleAnalyticsService.TrackEventAsync("upgrade_arrow_click_latest_tip", null);
-                await ShowMassage($"This is the latest version.", "Updater", false);
+                await ShowMessage($"This is the latest version.", "Updater", false);
             }
         }
         catch (Exception ex)
         {
             GoogleAnalyticsService.TrackEventAsync("top_right_upgrade_new_version_fail", new { ErrorMessage = ex.Message });
-            await ShowMassage("Update check failed: " + ex.Message);
+            await ShowMessage("Update check failed: " + ex.Message);
         }
     }
     public async void StartUpdateNewUpdate()
@@ -90,7 +90,7 @@ public class UpdateWorkflow
         if (UpdateInfo == null || string.IsNullOrEmpty(UpdateInfo.FileUrl))
         {
             GoogleAnalyticsService.TrackEventAsync("upgrade_arrow_click_latest_tip", null);
-            await ShowMassage("This is the latest version.", "Updater", true);
+            await ShowMessage("This is the latest version.", "Updater", true);
             return;
         }
         await ExecuteUpdateWorkflowAsync(UpdateInfo.FileUrl);
@@ -102,24 +102,24 @@ public class UpdateWorkflow
     private async Task<OnlineVersionModel?> GetDownloadUrlByPlatform()
     {
         var util =new HttpUtil();
-        OnlineVersionData api = new OnlineVersionData();
+        OnlineVersionData versionData = new OnlineVersionData();
         this.UpdateInfo = new OnlineVersionModel();
         if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
         {
-            api = await util.GetUserDataAsync<OnlineVersionData>("FirmwareUpgradeUpdate_Windows",1);
+            versionData = await util.GetVersionDataAsync<OnlineVersionData>("FirmwareUpgradeUpdate_Windows",1);
         }
         if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux))
         {
             switch (RuntimeInformation.ProcessArchitecture)
             {
                 case Architecture.X64:
-                    api = await util.GetUserDataAsync<OnlineVersionData>("FirmwareUpgradeUpdate_LinuxX64",1);
+                    versionData = await util.GetVersionDataAsync<OnlineVersionData>("FirmwareUpgradeUpdate_LinuxX64",1);
                     break;
                 case Architecture.Arm64:
-                    api = await util.GetUserDataAsync<OnlineVersionData>("FirmwareUpgradeUpdate_LinuxArm",1);
+                    versionData = await util.GetVersionDataAsync<OnlineVersionData>("FirmwareUpgradeUpdate_LinuxArm",1);
                     break;
                 default:
-                    api = await util.GetUserDataAsync<OnlineVersionData>("FirmwareUpgradeUpdate_LinuxX64", 1);
+                    versionData = await util.GetVersionDataAsync<OnlineVersionData>("FirmwareUpgradeUpdate_LinuxX64", 1);
                     break;
             }
         }
@@ -128,19 +128,19 @@ public class UpdateWorkflow
             switch (RuntimeInformation.ProcessArchitecture)
             {
                 case Architecture.X64:
-                    api = await util.GetUserDataAsync<OnlineVersionData>("FirmwareUpgradeUpdate_MacIntel",1);
+                    versionData = await util.GetVersionDataAsync<OnlineVersionData>("FirmwareUpgradeUpdate_MacIntel",1);
                     break;
                 case Architecture.Arm64:
-                    api = await util.GetUserDataAsync<OnlineVersionData>("FirmwareUpgradeUpdate_MacArm",1);
+                    versionData = await util.GetVersionDataAsync<OnlineVersionData>("FirmwareUpgradeUpdate_MacArm",1);
                     break;
                 default:
-                    api = await util.GetUserDataAsync<OnlineVersionData>("FirmwareUpgradeUpdate_MacArm",1);
+                    versionData = await util.GetVersionDataAsync<OnlineVersionData>("FirmwareUpgradeUpdate_MacArm",1);
                     break;
             }
         }
-        if(api is not null && api.Code == 0 && api.data is not null)
+        if(versionData is not null && versionData.Code == 0 && versionData.data is not null)
         {
-            return api.data.FirstOrDefault();
+            return versionData.data.FirstOrDefault();
         }
         return null;
     }
@@ -155,7 +155,7 @@ public class UpdateWorkflow
 
         await streamToReadFrom.CopyToAsync(streamToWriteTo);
     }
-    public async Task ExecuteUpdateWorkflowAsync(string downloadedZipPath)
+    public async Task ExecuteUpdateWorkflowAsync(string zipUrl)
     {
         try
         {
@@ -163,25 +163,25 @@ public class UpdateWorkflow
             string updaterFileName = RuntimeInformation.IsOSPlatform(OSPlatform.Windows)
                                 ? "FirmwareUpgrade.Updater.exe"
                                 : "FirmwareUpgrade.Updater";
-            string originalUpdaterDir = Directory.CreateTempSubdirectory("FirmwareUpgrade").FullName;
-            string updaterExePath = Path.Combine(originalUpdaterDir, updaterFileName);
+            string updaterDir = Directory.CreateTempSubdirectory("FirmwareUpgrade").FullName;
+            string updaterExePath = Path.Combine(updaterDir, updaterFileName);
 
             string embeddedUpdaterPath = Path.Combine(AppContext.BaseDirectory, "Assets", "Updater.zip");
 
             if (!File.Exists(embeddedUpdaterPath))
             {
-                await ShowMassage("No upgrade assistant found, unable to update automatically.: " + embeddedUpdaterPath);
+                await ShowMessage("No upgrade assistant found, unable to update automatically.: " + embeddedUpdaterPath);
                 return;
             }
 
-            if (!Directory.Exists(originalUpdaterDir))
+            if (!Directory.Exists(updaterDir))
             {
-                Directory.CreateDirectory(originalUpdaterDir);
+                Directory.CreateDirectory(updaterDir);
             }
-            System.IO.Compression.ZipFile.ExtractToDirectory(embeddedUpdaterPath, originalUpdaterDir, overwriteFiles: true);
+            System.IO.Compression.ZipFile.ExtractToDirectory(embeddedUpdaterPath, updaterDir, overwriteFiles: true);
             if (!RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
             {
-                foreach (var file in Directory.GetFiles(originalUpdaterDir, "*", SearchOption.AllDirectories))
+                foreach (var file in Directory.GetFiles(updaterDir, "*", SearchOption.AllDirectories))
                 {
                     File.SetUnixFileMode(file,
                         UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute |
@@ -199,7 +199,7 @@ public class UpdateWorkflow
             };
 
             processInfo.ArgumentList.Add(pidStr);          // %1 - pid
-            processInfo.ArgumentList.Add(downloadedZipPath); // %2 - zipPath
+            processInfo.ArgumentList.Add(zipUrl); // %2 - zipUrl
             processInfo.ArgumentList.Add(currentDir);      // %3 - targetDir
             processInfo.ArgumentList.Add(UpdateInfo?.Version ?? "");
             if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
@@ -222,7 +222,7 @@ public class UpdateWorkflow
         }
         catch (Exception ex)
         {
-            await ShowMassage("Unable to start the upgrade program: " + ex.Message, "Updater");
+            await ShowMessage("Unable to start the upgrade program: " + ex.Message, "Updater");
         }
     }
     private bool CanWriteDirectory(string path)
