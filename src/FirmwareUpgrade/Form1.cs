@@ -141,9 +141,6 @@ namespace FirmwareUpgrade
             serial = new SerialPort();
             bool IsOpen;
 
-            StopBits stopbits = StopBits.None;
-            stopbits = StopBits.One;
-
             // A Write that cannot finish within 5 s throws TimeoutException.
             serial.WriteTimeout = 5000;
             serial.ReadTimeout = 2000;
@@ -155,7 +152,7 @@ namespace FirmwareUpgrade
             serial.BaudRate = Convert.ToInt32(printFeedRateBox.Text);
             serial.Parity = Parity.None;
             serial.DataBits = 8;
-            serial.StopBits = stopbits;
+            serial.StopBits = StopBits.One;
             serial.RtsEnable = false;
             serial.DtrEnable = false;
             try
@@ -337,8 +334,7 @@ namespace FirmwareUpgrade
 
         public void Query_Parse(string parse_data)
         {
-            string[] Cmd_split = new string[2];
-            Cmd_split = parse_data.Split(':');
+            string[] Cmd_split = parse_data.Split(':');
 
             switch (Cmd_split[0])
             {
@@ -481,8 +477,7 @@ namespace FirmwareUpgrade
         public void queryV3()
         {
             fw_upgrafe_flag = 1;
-            var buf = "";
-            buf = "XYZv3/query=a";
+            var buf = "XYZv3/query=a";
             try
             {
                 serial.Write(buf);
@@ -496,8 +491,7 @@ namespace FirmwareUpgrade
         public void queryV2()
         {
             fw_upgrafe_flag = 1;
-            var buf = "";
-            buf = "XYZ_@3D:0";
+            var buf = "XYZ_@3D:0";
             try
             {
                 serial.Write(buf);
@@ -573,9 +567,8 @@ namespace FirmwareUpgrade
 
             object[] data = new object[1];
             data[0] = FirmwareUpgrade.Properties.Resources._3F1SW_FW_V1_0_7;
-            object param = (object)data;
             Thread bgThreadV3 = new Thread(new ParameterizedThreadStart(V3FwUpgrade));
-            bgThreadV3.Start(param);
+            bgThreadV3.Start(data);
         }
 
         private void btnStep2_Click(object sender, EventArgs e)
@@ -634,9 +627,6 @@ namespace FirmwareUpgrade
 
             string PreCheckCommand = "XYZv3/firmware=";
             string DoneCommand = "XYZv3/uploadDidFinish";
-
-            string PreCheck = file_name;
-            PreCheck.Split('\\');
 
             // Without a header marker, the image is read from file_name instead of the resource.
             if (aesVersion != -1)
@@ -1159,8 +1149,7 @@ namespace FirmwareUpgrade
 
         public string Get_web_fw_model()
         {
-            var model = "davincif10_V2,davincif20_V2,dv1JS0A000_V2,";
-            return model;
+            return "davincif10_V2,davincif20_V2,dv1JS0A000_V2,";
         }
         #region struct
         /// <summary>
@@ -1214,9 +1203,7 @@ namespace FirmwareUpgrade
             int value = 0;
             string PatternToMatch = ".";
             char[] separator = PatternToMatch.ToCharArray();
-            string str2 = str;
-            string[] splitInfo = null;
-            splitInfo = str2.Split(separator, splitNumber);
+            string[] splitInfo = str.Split(separator, splitNumber);
             int[] intArray = new int[splitInfo.Count()];
             for (int i = 0; i < splitInfo.Count(); i++)
             {

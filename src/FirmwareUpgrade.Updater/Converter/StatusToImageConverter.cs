@@ -33,8 +33,8 @@ namespace FirmwareUpgrade.Updater.Converter
                 else
                 {
                     return SuccessBitmap;
-                };
-            };
+                }
+            }
             return SuccessBitmap;
         }
 

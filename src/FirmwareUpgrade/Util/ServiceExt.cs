@@ -11,7 +11,6 @@ namespace FirmwareUpgrade.Util
         /// </summary>
         public static IServiceCollection AddFileLogging(this IServiceCollection services)
         {
-            string folderPath = Path.Combine("log", "log.log");
             // The date folder is fixed once at startup, so a session that runs past midnight keeps
             // writing into the previous day's folder.
             var dir = DateTime.Now.ToString("yyyy-MM-dd");

@@ -65,7 +65,7 @@ namespace FirmwareUpgrade.Util
         {
             int packetNumber = 0;
             int sendPacketNumber = 0;
-            int invertedPacketNumber = 255; ;
+            int invertedPacketNumber = 255;
             byte[] data = new byte[dataSize];
 
             byte[] fileData = null;
@@ -220,7 +220,7 @@ namespace FirmwareUpgrade.Util
                     // The percentage is computed from full blocks sent. For example, with a
                     // 128-byte block and a 300-byte file, block 3 gives 384/300, which is 128%,
                     // and is clamped to 100.
-                    int progress = (int)((((float)(dataSize * (float)sendPacketNumber / (float)fileData.Length))) * 100);
+                    int progress = (int)(dataSize * (float)sendPacketNumber / fileData.Length * 100);
                     if (progress > 100)
                     {
                         progress = 100;

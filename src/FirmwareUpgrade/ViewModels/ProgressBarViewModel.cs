@@ -92,9 +92,8 @@ public partial class ProgressBarViewModel : ViewModelBase, IDialogContext
     
     private async Task CustomProtocol()
     {
-        string file = FilePath;
         // This protocol takes Port.Value, while YMODEM takes Port.Label as the port.
-        CustomProtocol customProtocol = new CustomProtocol(SpecItem?.BaudRate ?? 115200, file, Port.Value, IsAgreeTerms);
+        CustomProtocol customProtocol = new CustomProtocol(SpecItem?.BaudRate ?? 115200, FilePath, Port.Value, IsAgreeTerms);
         customProtocol.SpecName = SpecItem?.Id;
         customProtocol.DownloadProgress = DownloadProgress;
         customProtocol.DownloadResult = DownloadFinish;

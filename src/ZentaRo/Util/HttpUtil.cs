@@ -53,8 +53,7 @@ namespace ZentaRo.Util
             // Initialize the Httpclient instance.
             using (var _httpClient = new HttpClient { Timeout = TimeSpan.FromSeconds(10) })
             {
-                var response = await _httpClient.GetFromJsonAsync<T>(url);
-                return response;
+                return await _httpClient.GetFromJsonAsync<T>(url);
             }
         }
         public static async Task<(string FileName, byte[] FileData, string Message)> DownloadFileFromUrlAsync(string url)

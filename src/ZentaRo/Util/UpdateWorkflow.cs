@@ -190,15 +190,12 @@ public class UpdateWorkflow
                 }
             }
 
-            int pid = Environment.ProcessId;
-            string pidStr = pid.ToString();
-
             var processInfo = new System.Diagnostics.ProcessStartInfo
             {
                 FileName = updaterExePath,
             };
 
-            processInfo.ArgumentList.Add(pidStr);          // %1 - pid
+            processInfo.ArgumentList.Add(Environment.ProcessId.ToString()); // %1 - pid
             processInfo.ArgumentList.Add(zipUrl); // %2 - zipUrl
             processInfo.ArgumentList.Add(currentDir);      // %3 - targetDir
             processInfo.ArgumentList.Add(UpdateInfo?.Version ?? "");
@@ -247,8 +244,7 @@ public class UpdateWorkflow
         {
             throw new FileNotFoundException($"Embedded resource '{resourceName}' not found.");
         }
-        var fullPath = Path.GetDirectoryName(basePath);
-        var resourceDir = fullPath;
+        var resourceDir = Path.GetDirectoryName(basePath);
         foreach (var file in Directory.GetFiles(resourceDir))
         {
             string destPath = Path.Combine(targetDir, Path.GetFileName(file));
