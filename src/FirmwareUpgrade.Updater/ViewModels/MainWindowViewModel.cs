@@ -231,7 +231,7 @@ public partial class MainWindowViewModel : ViewModelBase
                         new { new_version = _version });
                     }
 
-                    // 3. 检查并清除隔离标记，解决文件无反应/全白的问题
+                    // 检查并清除隔离标记，解决文件无反应/全白的问题
                     if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX))
                     {
                         RemoveMacQuarantineAttribute(realInstallDir);
@@ -279,7 +279,7 @@ public partial class MainWindowViewModel : ViewModelBase
         }
         return fileName.Equals("Updater", StringComparison.Ordinal) || fileName.Equals("FirmwareUpgrade.Updater", StringComparison.Ordinal);
     }
-    // 4. 核心防御方法：安全地读取/还原 ZIP 中剔除的可执行权限
+    // 核心防御方法：安全地读取/还原 ZIP 中剔除的可执行权限
     private void RestoreUnixExecutionPermission(string filePath, ZipArchiveEntry entry)
     {
         try
@@ -505,7 +505,7 @@ public partial class MainWindowViewModel : ViewModelBase
         }
     }
 
-    // 3. 修复 Linux 环境下 UnauthorizedAccessException 权限不足的问题
+    // 修复 Linux 环境下 UnauthorizedAccessException 权限不足的问题
     private void EnsureUnixExecutablePermission(string filePath)
     {
         try
