@@ -111,7 +111,7 @@ public class UpdaterTests
         var pressStart = "\"$0\" \"$@\" & w=$(xdotool search --sync --name 'FirmwareUpgrade Updater'); " +
                          "while kill -0 $! 2>/dev/null; do xdotool windowfocus $w key Tab key Return; sleep 0.5; done";
 
-        using var process = Process.Start("xvfb-run", new[] { "-a", "-n", "140", "sh", "-c", pressStart, updater, ExitedPid().ToString(), server.Url + "FirmwareUpgrade.zip", installDir, "1.2.0" })!;
+        using var process = Process.Start("xvfb-run", new[] { "-a", "-n", "140", "-s", "-ac -screen 0 1280x1024x24", "sh", "-c", pressStart, updater, ExitedPid().ToString(), server.Url + "FirmwareUpgrade.zip", installDir, "1.2.0" })!;
         try
         {
             await WaitUntil(() => File.Exists(Path.Combine(installDir, "started.txt")), 60);
